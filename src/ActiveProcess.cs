@@ -229,7 +229,7 @@ namespace Zenrerix.Metric.Agent
             return string.Empty;
         }
 
-        private static long GetInstalledMemoryBytes()
+        internal static long GetInstalledMemoryBytes()
         {
             try
             {
