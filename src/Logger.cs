@@ -32,7 +32,7 @@ namespace Zenrerix.Metric.Agent
 
         private void Write(string level, string message, Exception exception)
         {
-            Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{_name}] {message}{(exception == null ? string.Empty : " " + exception)}");
+            Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{_name}] {message}{(exception == null ? string.Empty : $" {exception.GetType()}: {exception.Message}")}");
         }
     }
 }
