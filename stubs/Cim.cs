@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -95,7 +96,7 @@ namespace Microsoft.Management.Infrastructure
                     {
                         rows.Add(read(process));
                     }
-                    catch (InvalidOperationException)
+                    catch (Exception e) when (e is InvalidOperationException or Win32Exception)
                     {
                         // The process exited while it was read.
                     }
