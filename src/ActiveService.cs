@@ -72,6 +72,10 @@ namespace Zenrerix.Metric.Agent
                     {
                         Logger.Error(e, $"error occurred while collecting service {service.ServiceName}");
                     }
+                    finally
+                    {
+                        service.Dispose();
+                    }
                 }
             }
             catch (Exception e)

@@ -27,7 +27,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string[] _fields;
 
@@ -47,6 +47,11 @@ namespace System.ServiceProcess
 
         // The logon account, which Windows gives through CIM's Win32_Service only.
         internal string StartName => _fields.Length > 4 ? _fields[4] : string.Empty;
+
+        // Windows keeps a Service Control Manager handle here until disposal; the stand-in holds none.
+        public void Dispose()
+        {
+        }
 
         public static ServiceController[] GetServices()
         {
