@@ -71,7 +71,7 @@ namespace Zenrerix.Metric.Agent
                 }
                 else
                 {
-                    Logger.Info($"Negative value found due to memory reload. current available memory : {memoryFree.ToString()}, total memory: {Util.InstalledPhysicalMemoryBytes.ToString()}");
+                    Logger.Info($"Negative value found due to memory reload. current available memory : {memoryFree}, total memory: {Util.InstalledPhysicalMemoryBytes}");
                     Util.SetSystemInfo();
                 }
                 
