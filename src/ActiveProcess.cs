@@ -245,7 +245,7 @@ namespace Zenrerix.Metric.Agent
                         {
                             // totalvisiblememorysize is in kilobytes, so it is multiplied by 1024;
                             // 16777216 KB gives 17179869184 bytes.
-                            return Convert.ToInt64(instance.CimInstanceProperties["totalvisiblememorysize"].Value.ToString()) * 1024L;
+                            return Convert.ToInt64(instance.CimInstanceProperties["totalvisiblememorysize"].Value) * 1024L;
                         }
                     }
                     finally
