@@ -12,11 +12,7 @@ namespace Zenrerix.Metric.Agent
     public class CPUCore : IMetric
     {
         private readonly Logger _logger = new Logger("Metric Agent/CPU Core Metric");
-        /// <summary>
-        /// Static but set by every constructor; it always equals the length of the arrays of the
-        /// most recent instance.
-        /// </summary>
-        private static int _cpuCores;
+        private readonly int _cpuCores;
         private readonly PerformanceCounter[] _idlePercentPerformanceCounters;
         private readonly PerformanceCounter[] _interruptPercentPerformanceCounters;
         private readonly PerformanceCounter[] _privilegedPercentPerformanceCounters;
